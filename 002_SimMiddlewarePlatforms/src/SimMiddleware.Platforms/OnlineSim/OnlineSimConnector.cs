@@ -248,7 +248,7 @@ public class OnlineSimConnector : IPlatformConnector, IAsyncDisposable
 
         if (_socket?.Connected ?? false)
         {
-            await _socket.EmitAsync("remove_number", StripPlus(phone));
+            await _socket.EmitAsync("remove_number", [StripPlus(phone)]);
             _logger.LogDebug("[OnlineSIM] remove_number: {Phone}", phone);
         }
     }
@@ -305,7 +305,7 @@ public class OnlineSimConnector : IPlatformConnector, IAsyncDisposable
             return Task.CompletedTask;
         });
 
-        await _socket.EmitAsync("add_message", data);
+        await _socket.EmitAsync("add_message", [data]);
 
         _logger.LogInformation(
             "[OnlineSIM] add_message: {Phone} от {Sender} msg={Msg}", phone, sender, message);
@@ -406,7 +406,7 @@ public class OnlineSimConnector : IPlatformConnector, IAsyncDisposable
                 rent = n.RentAvailable != false ? 1 : 0
             };
 
-            await _socket.EmitAsync("add_number", data);
+            await _socket.EmitAsync("add_number", [data]);
         }
 
         _logger.LogInformation("[OnlineSIM] Опубликовано {Count} номеров", numbers.Count);
