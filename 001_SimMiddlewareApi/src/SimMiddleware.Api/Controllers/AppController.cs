@@ -12,7 +12,7 @@ public class AppController : ControllerBase
     private readonly ILogger<AppController> _logger;
     private readonly IHubContext<DashboardHub> _hub;
 
-    private static readonly string UpdateUrl = "http://203.0.113.10:8080";
+    private string UpdateUrl => HttpContext.RequestServices.GetRequiredService<IConfiguration>()["Update:Url"] ?? "http://203.0.113.10:8080";
 
     public AppController(IHostApplicationLifetime lifetime, ILogger<AppController> logger, IHubContext<DashboardHub> hub)
     {

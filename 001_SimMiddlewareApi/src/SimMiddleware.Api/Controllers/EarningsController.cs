@@ -257,3 +257,36 @@ public class EarningsController : ControllerBase
         }
     }
 }
+
+public class EarningsSummary
+{
+    public int TotalActivations { get; set; }
+    public decimal TotalAmount { get; set; }
+    public decimal AverageCheck { get; set; }
+    public List<PlatformEarnings> ByPlatform { get; set; } = new();
+    public List<SimEarnings> BySim { get; set; } = new();
+}
+
+public class PlatformEarnings
+{
+    public string Platform { get; set; } = string.Empty;
+    public int Activations { get; set; }
+    public decimal Amount { get; set; }
+    public decimal AverageCheck { get; set; }
+}
+
+public class SimEarnings
+{
+    public string Phone { get; set; } = string.Empty;
+    public int Activations { get; set; }
+    public decimal Amount { get; set; }
+    public decimal AverageCheck { get; set; }
+    public Dictionary<string, int> Platforms { get; set; } = new();
+}
+
+public class EarningsRefreshResult
+{
+    public int Count { get; set; }
+    public decimal Total { get; set; }
+    public string Message { get; set; } = string.Empty;
+}

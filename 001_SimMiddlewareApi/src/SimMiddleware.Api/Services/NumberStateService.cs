@@ -155,7 +155,7 @@ public class NumberStateService : BackgroundService
             db.Bans.Remove(ban);
 
             // Если SimCard был заблокирован и других активных банов нет — вернуть в Ready
-            if (ban.SimCard != null && ban.SimCard.State == NumberState.Blocked)
+            if (ban.SimCard != null && ban.SimCard.State == NumberState.Banned)
             {
                 var hasOtherActiveBans = allBans.Any(b =>
                     b.SimCardId == ban.SimCardId &&
