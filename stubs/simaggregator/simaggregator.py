@@ -12,6 +12,7 @@ numbers = {}   # phone (digits) -> {phone, earnings, comPort, country, carrier, 
 devices = {}   # deviceToken -> {name, mode}
 messages = []  # SMS from /api/messages/store
 pings = {}     # phone -> time of the last pingMany
+account = {"balance": 0.0}  # supplier balance: earnings credited so far (withdrawing numbers keeps it)
 
 
 def phone_key(value):
@@ -24,7 +25,7 @@ def number(phone):
 
 
 def supplier():
-    return {"numericId": 1, "balance": sum(n["earnings"] for n in numbers.values()),
+    return {"numericId": 1, "balance": account["balance"],
             "referralBalance": 0, "imeiChangeDisabled": False}
 
 
@@ -33,14 +34,14 @@ def cloud_post(path, body):
         number(body["phone"]).update({k: body.get(k) for k in ("country", "carrier", "iccid", "imsi")})
     elif path == "/api/poolChannels/set":
         devices[body["deviceToken"]] = {"name": body.get("deviceName", ""), "mode": body.get("deviceMode", "")}
-        for n in body.get("numbers", []):
+        for n in body["numbers"]:
             number(n["phone"]).update({"country": n.get("country"), "carrier": n.get("carrier"), "iccid": n.get("iccid"),
                                        "comPort": body.get("comPort"), "channel": body.get("channel"),
                                        "deviceToken": body["deviceToken"]})
     elif path == "/api/messages/store":
         messages.append(dict(body, storedAt=int(time.time())))
     elif path == "/api/poolChannels/pingMany":
-        for p in body.get("phones", []):
+        for p in body["phones"]:
             pings[phone_key(p)] = int(time.time())
     elif path == "/api/iccids/push":
         number(body["phone"])["iccid"] = body.get("iccid")
@@ -69,10 +70,10 @@ def local_call(method, path, body):
     if method == "GET" and path == "/api/v1/supplier/info":
         return 200, {"supplier": supplier()}
     if method == "POST" and path == "/api/v1/modems/numbers/push":
-        for line in body.get("numbers", []):
+        for line in body["numbers"]:
             phone, _, iccid = line.partition(" ")
             number(phone)["iccid"] = iccid.strip()
-        return 200, {"added": len(body.get("numbers", []))}
+        return 200, {"added": len(body["numbers"])}
     if method == "POST" and path == "/api/v1/phone/channels/reset":
         for n in numbers.values():
             n["channel"] = 0
@@ -91,7 +92,7 @@ def local_call(method, path, body):
             n.setdefault("settings", {})[body["key"]] = body.get("value")
         else:
             field = path.rsplit("/", 1)[1]
-            n[field] = body.get(field)
+            n[field] = body[field]
         return 200, {"ok": True}
     return 404, {"error": "not found"}
 
@@ -103,7 +104,9 @@ def control(method, path, query):
         n = numbers.get(phone_key(query.get("phone", [""])[0]))
         if n is None:
             return 404, {"error": "unknown phone"}
-        n["earnings"] = float(query.get("amount", ["0"])[0])
+        amount = float(query.get("amount", ["0"])[0])
+        account["balance"] += amount - n["earnings"]
+        n["earnings"] = amount
         return 200, n
     return 404, {"error": "not found"}
 
@@ -112,11 +115,21 @@ class Handler(BaseHTTPRequestHandler):
     cloud = False
     jwt = ""
 
+    def read_body(self):
+        if self.headers.get("Transfer-Encoding", "").lower() != "chunked":
+            return self.rfile.read(int(self.headers.get("Content-Length") or 0))
+        raw = b""
+        while size := int(self.rfile.readline().split(b";")[0], 16):
+            raw += self.rfile.read(size)
+            self.rfile.readline()
+        while self.rfile.readline() not in (b"\r\n", b"\n", b""):
+            pass
+        return raw
+
     def handle_any(self):
         url = urlsplit(self.path)
-        length = int(self.headers.get("Content-Length") or 0)
-        raw = self.rfile.read(length) if length else b""
         try:
+            raw = self.read_body()
             body = json.loads(raw) if raw else {}
             with lock:
                 if not self.cloud:
