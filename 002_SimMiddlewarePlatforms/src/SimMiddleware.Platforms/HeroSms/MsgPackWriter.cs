@@ -2,7 +2,7 @@ using System.Buffers.Binary;
 
 namespace SimMiddleware.Platforms.HeroSms;
 
-/// <summary>MessagePack writer: целые числа в минимальной кодировке.</summary>
+/// <summary>MessagePack writer: целые числа в минимальной кодировке, заголовки массивов и словарей.</summary>
 public partial class MsgPackWriter
 {
     public void WriteInt(int value)
@@ -44,6 +44,32 @@ public partial class MsgPackWriter
         _stream.WriteByte(0xD3);
         Span<byte> buf = stackalloc byte[8];
         BinaryPrimitives.WriteInt64BigEndian(buf, value);
+        _stream.Write(buf);
+    }
+
+    /// <summary>Заголовок массива: fixarray, array16 или array32.</summary>
+    public void WriteArrayHeader(int count)
+    {
+        if (count <= 15) { _stream.WriteByte((byte)(0x90 | count)); return; }
+        Span<byte> buf = stackalloc byte[4];
+        if (count <= 0xFFFF)
+        {
+            _stream.WriteByte(0xDC);
+            BinaryPrimitives.WriteUInt16BigEndian(buf, (ushort)count);
+            _stream.Write(buf[..2]);
+            return;
+        }
+        _stream.WriteByte(0xDD);
+        BinaryPrimitives.WriteUInt32BigEndian(buf, (uint)count);
+        _stream.Write(buf);
+    }
+
+    /// <summary>Заголовок словаря, всегда map32: по нему ParseAuthSession находит каталог SIM.</summary>
+    public void WriteMapHeader(int count)
+    {
+        _stream.WriteByte(0xDF);
+        Span<byte> buf = stackalloc byte[4];
+        BinaryPrimitives.WriteUInt32BigEndian(buf, (uint)count);
         _stream.Write(buf);
     }
 }
