@@ -15,6 +15,7 @@ public class ApiFactory : WebApplicationFactory<Program>
     {
         builder.UseSetting("ConnectionStrings:Default", $"Data Source={_dbPath}");
         builder.UseSetting("Modems:AutoScan", "false");
+        builder.UseSetting("Platforms:OnlineSim:BaseUrl", "http://127.0.0.1:9/");
     }
 
     public async Task<T> WithDbAsync<T>(Func<AppDbContext, Task<T>> action)

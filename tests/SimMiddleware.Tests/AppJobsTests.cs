@@ -69,7 +69,7 @@ public class AppJobsTests : IClassFixture<AppJobsTests.UpdateServerFactory>
     public async Task Platforms_StatusConnectWithoutConfigAndMaskedConfig()
     {
         var status = (await _client.GetFromJsonAsync<List<PlatformStatusDto>>("/api/platforms"))!;
-        Assert.Equal(["onlinesim", "simaggregator", "herosms"], status.Select(p => p.Name).Order().Reverse());
+        Assert.Equal(["herosms", "onlinesim", "simaggregator"], status.Select(p => p.Name).Order());
         Assert.All(status, p => Assert.False(p.IsConnected || p.HasConfig));
 
         var connect = (await (await _client.PostAsync("/api/platforms/onlinesim/connect", null)).Content.ReadFromJsonAsync<ConnectResultDto>())!;

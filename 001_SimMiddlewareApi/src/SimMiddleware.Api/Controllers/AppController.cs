@@ -108,7 +108,7 @@ public class AppController : ControllerBase
                     using var iconResp = await http.GetAsync($"{UpdateUrl}/icon.ico");
                     if (iconResp.IsSuccessStatusCode)
                     {
-                        using var ifs = File.Create(tempIcon);
+                        using var ifs = System.IO.File.Create(tempIcon);
                         await iconResp.Content.CopyToAsync(ifs);
                     }
                 }
@@ -131,12 +131,12 @@ public class AppController : ControllerBase
             await _hub.SendUpdateProgress("applying", 95, "Применяю обновление...");
 
             var exeName = Path.GetFileName(exePath);
-            var iconExists = File.Exists(tempIcon) && new FileInfo(tempIcon).Length > 0;
+            var iconExists = System.IO.File.Exists(tempIcon) && new FileInfo(tempIcon).Length > 0;
             var iconTarget = Path.Combine(exeDir, "icon.ico");
             var iconCmd = iconExists ? $"move /Y \"{tempIcon}\" \"{iconTarget}\" >> update.log 2>&1" : "";
 
             var wwwrootPath = Path.Combine(exeDir, "wwwroot");
-            var wwwrootCmd = File.Exists(tempWwwroot) && new FileInfo(tempWwwroot).Length > 0
+            var wwwrootCmd = System.IO.File.Exists(tempWwwroot) && new FileInfo(tempWwwroot).Length > 0
                 ? $"if exist \"{tempWwwroot}\" (\n" +
                   $"    echo Распаковка wwwroot... >> update.log\n" +
                   $"    rmdir /S /Q \"{wwwrootPath}\" >nul 2>&1\n" +
@@ -147,7 +147,7 @@ public class AppController : ControllerBase
 
             var batPath = Path.Combine(exeDir, "updater.bat");
 
-            File.WriteAllText(batPath, $"@echo off\n" +
+            System.IO.File.WriteAllText(batPath, $"@echo off\n" +
                 $"cd /d \"{exeDir}\"\n" +
                 $"echo %date% %time% === Начало обновления v{remoteVersionStr} === >> update.log\n" +
                 $"\n" +
@@ -217,7 +217,7 @@ public class AppController : ControllerBase
         int lastReportedPercent = -1;
 
         using var contentStream = await response.Content.ReadAsStreamAsync();
-        using var fileStream = File.Create(destPath);
+        using var fileStream = System.IO.File.Create(destPath);
 
         while (true)
         {
@@ -265,7 +265,7 @@ public class AppController : ControllerBase
         var exeName = Path.GetFileName(exePath);
         var batPath = Path.Combine(exeDir, "restart.bat");
 
-        File.WriteAllText(batPath, $"@echo off\n" +
+        System.IO.File.WriteAllText(batPath, $"@echo off\n" +
             $"cd /d \"{exeDir}\"\n" +
             $"timeout /t 2 /nobreak >nul\n" +
             $"taskkill /F /IM \"{exeName}\" >nul 2>&1\n" +
