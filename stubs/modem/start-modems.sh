@@ -21,8 +21,9 @@ command -v socat >/dev/null || { echo "нужен socat (apt-get install socat)"
 
 # имя | IMEI | IMSI | ICCID | номер | оператор | CNUM и книга ON знают номер (1/0)
 MODEMS=(
-  "modem1|356938035643809|722310123456789|8954310123456789012|+5491123456789|Claro AR|1"
+  "modem1|356938035643809|722310123456789|8954010123456789012|+5491123456789|Claro AR|1"
   "modem2|356938035643817|744040987654321|8959504098765432109|+595981123456|Tigo PY|0"
+  "modem3|356938035643825|722070111222333|8954070111222333444|+5491134567890|Movistar AR|0"
 )
 
 n=0
@@ -30,7 +31,7 @@ for spec in "${MODEMS[@]}"; do
   IFS='|' read -r name imei imsi iccid number operator known <<< "$spec"
   port=$((CONTROL_PORT_BASE + n))
   rm -f "$RUN_DIR/$name" "$RUN_DIR/$name.dev"
-  socat "pty,raw,echo=0,link=$RUN_DIR/$name" "pty,raw,echo=0,link=$RUN_DIR/$name.dev" &
+  socat "pty,raw,echo=0,link=$RUN_DIR/$name" "pty,raw,echo=0,link=$RUN_DIR/$name.dev" >/dev/null 2>&1 &
   echo $! >> "$PIDS"
   for _ in $(seq 50); do [[ -e "$RUN_DIR/$name.dev" ]] && break; sleep 0.1; done
   python3 "$HERE/modem.py" --device "$RUN_DIR/$name.dev" --control-port "$port" \

@@ -26,7 +26,7 @@ public class NumbersTests : IClassFixture<ApiFactory>
     {
         var sim = await _factory.AddSimAsync("+5491100001001");
 
-        Assert.True((await RequestAsync(sim.Phone!, "onlinesim")).Accepted);
+        Assert.True((await RequestAsync(sim.Phone!.TrimStart('+'), "onlinesim")).Accepted);
         var second = await RequestAsync(sim.Phone!, "herosms");
         Assert.False(second.Accepted);
         Assert.Contains("onlinesim", second.RejectReason);
