@@ -139,6 +139,7 @@ public class EarningsController : ControllerBase
                 .ToListAsync(ct);
             if (allHeroEarnings.Count > 0)
                 db.Earnings.RemoveRange(allHeroEarnings);
+            await db.SaveChangesAsync(ct); // иначе upsert ниже найдёт удалённую запись и она пропадёт
 
             if (bindingIdMap.Count > 0)
             {
