@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Text.Json;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http.Connections;
@@ -22,10 +21,7 @@ public class AppJobsTests : IClassFixture<AppJobsTests.UpdateServerFactory>
 
         public UpdateServerFactory()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            UpdateUrl = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
-            probe.Stop();
+            UpdateUrl = $"http://127.0.0.1:{FreePort()}";
             _updateServer.Prefixes.Add(UpdateUrl + "/");
             _updateServer.Start();
             _ = Task.Run(async () =>

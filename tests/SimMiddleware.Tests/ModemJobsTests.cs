@@ -1,0 +1,123 @@
+using System.Diagnostics;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Reflection;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using SimMiddleware.Api.Services;
+using SimMiddleware.Core.Domain;
+using SimMiddleware.Core.Modems;
+using StackExchange.Redis;
+
+namespace SimMiddleware.Tests;
+
+/// <summary>Модемы: воркер (SIM-карты, Redis, входящие SMS) и детекция номера — с модемами stubs/modem на парах socat.</summary>
+public class ModemJobsTests : IClassFixture<ModemJobsTests.ModemFactory>
+{
+    /// <summary>Программа с двумя модемами-заглушками: modem1 знает свой номер (CNUM), modem2 — только через USSD.</summary>
+    public class ModemFactory : BackgroundJobsTests.FakePlatformFactory
+    {
+        private readonly string _dir = Directory.CreateTempSubdirectory("simmiddleware-modems").FullName;
+        private readonly List<Process> _processes = new();
+
+        public ModemFactory()
+        {
+            StartModem("modem1", "722310123456789", "8954010123456789012", "+5491123456789", "Claro AR", "1");
+            StartModem("modem2", "744040987654321", "8959504098765432109", "+595981123456", "Tigo PY", "0");
+        }
+
+        public Dictionary<string, string> Control { get; } = new();
+
+        public string PortPath(string name) => Path.Combine(_dir, name);
+
+        private void StartModem(string name, string imsi, string iccid, string number, string op, string known)
+        {
+            var link = PortPath(name);
+            _processes.Add(Process.Start("socat", $"pty,raw,echo=0,link={link} pty,raw,echo=0,link={link}.dev"));
+            for (var i = 0; i < 50 && !File.Exists(link + ".dev"); i++) Thread.Sleep(100);
+
+            var repo = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!File.Exists(Path.Combine(repo.FullName, "stubs/modem/modem.py"))) repo = repo.Parent!;
+            var port = FreePort();
+            _processes.Add(Process.Start("python3", [Path.Combine(repo.FullName, "stubs/modem/modem.py"),
+                "--device", link + ".dev", "--control-port", port.ToString(), "--imei", "35693803564380" + name[^1],
+                "--imsi", imsi, "--iccid", iccid, "--number", number, "--operator", op, "--cnum", known, "--phonebook", known]));
+            Control[name] = $"http://127.0.0.1:{port}/sms";
+            for (var i = 0; i < 50; i++)
+            {
+                try { using var probe = new TcpClient("127.0.0.1", port); break; }
+                catch (SocketException) { Thread.Sleep(100); }
+            }
+        }
+
+        protected override void ConfigureWebHost(IWebHostBuilder builder)
+        {
+            base.ConfigureWebHost(builder);
+            builder.UseSetting("Modems:Ports:0", PortPath("modem1"));
+            builder.UseSetting("Modems:Ports:1", PortPath("modem2"));
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            base.Dispose(disposing);
+            _processes.ForEach(p => p.Kill());
+            Directory.Delete(_dir, true);
+        }
+    }
+
+    private readonly ModemFactory _factory;
+    private readonly HttpClient _client;
+
+    public ModemJobsTests(ModemFactory factory)
+    {
+        _factory = factory;
+        _client = factory.CreateClient();
+    }
+
+    private async Task<T> WaitForAsync<T>(Func<Task<T>> read, Func<T, bool> done)
+    {
+        var value = await read();
+        for (var i = 0; i < 100 && !done(value); i++)
+        {
+            await Task.Delay(100);
+            value = await read();
+        }
+        return value;
+    }
+
+    [Fact]
+    public async Task Worker_SavesSimCards_StatusToRedis_IncomingSmsSavedRoutedAndDeleted()
+    {
+        var sims = await WaitForAsync(() => _client.GetFromJsonAsync<List<SimCard>>("/api/numbers")!, s => s!.Count == 2);
+        var sim1 = sims!.Single(s => s.ComPort == _factory.PortPath("modem1"));
+        Assert.Equal(("356938035643801", "722310123456789", "8954010123456789012", "+5491123456789", "Claro AR", "AR", -73, NumberState.Fresh),
+            (sim1.Imei, sim1.Imsi, sim1.Iccid, sim1.Phone, sim1.Operator, sim1.Country, sim1.SignalDbm, sim1.State));
+        var sim2 = sims!.Single(s => s.ComPort == _factory.PortPath("modem2"));
+        Assert.Equal((null, "PY", NumberState.Inactive), (sim2.Phone, sim2.Country, sim2.State));
+
+        using var redis = await ConnectionMultiplexer.ConnectAsync("127.0.0.1:6379");
+        Assert.Contains("722310123456789", (string?)await redis.GetDatabase().StringGetAsync("modem:status:" + sim1.ComPort));
+
+        using var device = new HttpClient();
+        await device.PostAsync(_factory.Control["modem1"], new FormUrlEncodedContent(
+            new Dictionary<string, string> { ["sender"] = "WhatsApp", ["text"] = "Ваш код 123-456" }));
+        var sms = await WaitForAsync(() => _client.GetFromJsonAsync<List<SmsMessage>>("/api/sms?phone=5491123456789")!,
+            list => list!.Any(s => s.Platform != null));
+        var saved = Assert.Single(sms!);
+        Assert.Equal(("WhatsApp", "Ваш код 123-456", "fake", SmsStatus.Routed), (saved.Sender, saved.Message, saved.Platform, saved.Status));
+        Assert.Contains("+5491123456789:Ваш код 123-456", _factory.Platform.Sms);
+        Assert.Equal("{}", await WaitForAsync(() => device.GetStringAsync(_factory.Control["modem1"]), body => body == "{}"));
+    }
+
+    [Fact]
+    public async Task Detection_FindsByUssdTheNumberOfAModemWithoutOne()
+    {
+        var manager = _factory.Services.GetRequiredService<ModemManager>();
+        var modems = await WaitForAsync(() => Task.FromResult(manager.GetModemsWithoutPhone()), m => m.Count == 1);
+        var detection = _factory.Services.GetServices<IHostedService>().OfType<PhoneDetectionService>().Single();
+
+        var pipeline = typeof(PhoneDetectionService).GetMethod("RunFullPipelineAsync", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        Assert.Equal("+595981123456", await (Task<string?>)pipeline.Invoke(detection, [Assert.Single(modems)])!);
+    }
+}
