@@ -62,7 +62,7 @@ public class ModemJobsTests : IClassFixture<ModemJobsTests.ModemFactory>
         {
             base.Dispose(disposing);
             _processes.ForEach(p => p.Kill());
-            Directory.Delete(_dir, true);
+            if (Directory.Exists(_dir)) Directory.Delete(_dir, true); // Dispose зовётся и из DisposeAsync
         }
     }
 
