@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Starts every stand-in of stubs/ (two GSM modems, OnlineSIM, SimAggregator, HeroSMS) and Redis in the background.
+# Starts every stand-in of stubs/ (three GSM modems, OnlineSIM, SimAggregator, HeroSMS) and Redis in the background.
 # Логи и pid-файлы — в .run/; остановка: stubs/start.sh stop
 set -euo pipefail
 cd "$(dirname "$0")/.."

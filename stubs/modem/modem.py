@@ -135,6 +135,7 @@ class Modem:
 
     def handle(self, line):
         cmd = line.strip()
+        print(cmd, flush=True)
         if self.echo:
             self.write(cmd + "\r")
         up = cmd.upper()
@@ -173,7 +174,8 @@ class Modem:
                 self.reply(final="+CME ERROR: 22")
         elif up.startswith("AT+CUSD=1,"):
             self.reply()
-            self.later(1, lambda: self.write(f'\r\n+CUSD: 0,"Tu numero es {a.number.lstrip("+")}",15\r\n'))
+            if a.ussd:
+                self.later(1, lambda: self.write(f'\r\n+CUSD: 0,"Tu numero es {a.number.lstrip("+")}",15\r\n'))
         elif up.startswith("AT+CMGS="):
             return int(up[8:])  # ждём PDU после приглашения
         elif up.startswith("AT+CMGR="):
@@ -279,6 +281,7 @@ def main():
     p.add_argument("--operator", required=True)
     p.add_argument("--cnum", type=int, default=1, help="1 — номер есть в ответе AT+CNUM")
     p.add_argument("--phonebook", type=int, default=1, help="1 — номер есть в книге ON")
+    p.add_argument("--ussd", type=int, default=1, help="0 — USSD-запросы остаются без ответа (+CUSD не приходит)")
     p.add_argument("--rssi", type=int, default=20)
     p.add_argument("--smsc", default="+5491100000001")
     args = p.parse_args()

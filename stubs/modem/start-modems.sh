@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # Stand-in for GSM modems on serial ports: starts modem.py emulators, each behind its own socat pseudo-terminal pair.
 # Запуск: stubs/modem/start-modems.sh [stop]
-# Окружение: RUN_DIR (по умолчанию <репозиторий>/.run), CONTROL_PORT_BASE (по умолчанию 7101).
+# Окружение: RUN_DIR (по умолчанию <репозиторий>/.run), CONTROL_PORT_BASE (по умолчанию 7101),
+# MODEM_USSD=0 — модемы не отвечают на USSD.
 set -euo pipefail
 
 HERE="$(cd "$(dirname "$0")" && pwd)"
@@ -36,7 +37,7 @@ for spec in "${MODEMS[@]}"; do
   for _ in $(seq 50); do [[ -e "$RUN_DIR/$name.dev" ]] && break; sleep 0.1; done
   python3 "$HERE/modem.py" --device "$RUN_DIR/$name.dev" --control-port "$port" \
     --imei "$imei" --imsi "$imsi" --iccid "$iccid" --number "$number" --operator "$operator" \
-    --cnum "$known" --phonebook "$known" > "$RUN_DIR/$name.log" 2>&1 &
+    --cnum "$known" --phonebook "$known" --ussd "${MODEM_USSD:-1}" > "$RUN_DIR/$name.log" 2>&1 &
   echo $! >> "$PIDS"
   echo "$RUN_DIR/$name  (SMS: curl -s --data-urlencode sender=+5491100000000 --data-urlencode text=Hola http://127.0.0.1:$port/sms)"
   n=$((n + 1))

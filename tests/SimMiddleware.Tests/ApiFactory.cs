@@ -1,8 +1,11 @@
+using System.Diagnostics;
 using System.Net;
+using System.Net.Http.Json;
 using System.Net.Sockets;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
+using System.Text.Json;
 using SimMiddleware.Core.Domain;
 using SimMiddleware.Infrastructure.Persistence;
 
@@ -41,6 +44,38 @@ public class ApiFactory : WebApplicationFactory<Program>
         var port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
         return port;
+    }
+
+    /// <summary>Путь от корня репозитория (заглушки из stubs/).</summary>
+    public static string RepoPath(string relative)
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(dir.FullName, "stubs"))) dir = dir.Parent!;
+        return Path.Combine(dir.FullName, relative);
+    }
+
+    /// <summary>Запустить заглушку и дождаться, пока её порт на 127.0.0.1 примет соединение.</summary>
+    public static Process StartStandIn(string file, IEnumerable<string> args, int port)
+    {
+        var process = Process.Start(file, args);
+        for (var i = 0; i < 150; i++)
+        {
+            try { using var probe = new TcpClient("127.0.0.1", port); break; }
+            catch (SocketException) { Thread.Sleep(100); }
+        }
+        return process;
+    }
+
+    /// <summary>GET url (состояние заглушки), пока done не выполнится или не пройдут 5 с.</summary>
+    public static async Task<JsonElement> WaitForJsonAsync(HttpClient client, string url, Func<JsonElement, bool> done)
+    {
+        var state = await client.GetFromJsonAsync<JsonElement>(url);
+        for (var i = 0; i < 50 && !done(state); i++)
+        {
+            await Task.Delay(100);
+            state = await client.GetFromJsonAsync<JsonElement>(url);
+        }
+        return state;
     }
 
     protected override void Dispose(bool disposing)

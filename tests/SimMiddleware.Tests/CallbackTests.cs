@@ -34,7 +34,8 @@ public class CallbackTests : IClassFixture<ApiFactory>
     public async Task OnlineSim_GetNumberLocksSim_CompleteReleasesWithCooldown_CancelWithout()
     {
         var sim = await _factory.AddSimAsync("+5491100002001");
-        var body = new Dictionary<string, string> { ["number"] = sim.Phone!, ["service"] = "wa", ["order_id"] = "77" };
+        var number = sim.Phone!.TrimStart('+'); // OnlineSIM присылает номер без "+"
+        var body = new Dictionary<string, string> { ["number"] = number, ["service"] = "wa", ["order_id"] = "77" };
 
         // Обработчик заказов подписывает PlatformPublisherService после стартовой задержки
         var answer = await PostAsync("onlinesim/get-number", body);
@@ -49,7 +50,7 @@ public class CallbackTests : IClassFixture<ApiFactory>
         Assert.Equal((NumberState.Locked, "onlinesim"), (locked.State, locked.LockedBy));
         Assert.Equal((OrderStatus.Active, "wa"), (Assert.Single(orders).Status, orders[0].Service));
 
-        await PostAsync("onlinesim/complete", new { number = sim.Phone });
+        await PostAsync("onlinesim/complete", new { number });
         var (done, doneOrders, cooldowns) = await StateAsync(sim.Phone!);
         Assert.Equal((NumberState.Active, null), (done.State, done.LockedBy));
         Assert.Equal(OrderStatus.Completed, doneOrders[0].Status);
@@ -58,7 +59,7 @@ public class CallbackTests : IClassFixture<ApiFactory>
 
         body["service"] = "tg";
         await PostAsync("onlinesim/get-number", body);
-        await PostAsync("onlinesim/cancel", new { number = sim.Phone });
+        await PostAsync("onlinesim/cancel", new { number });
         var (_, cancelled, cooldownsAfterCancel) = await StateAsync(sim.Phone!);
         Assert.Contains(cancelled, o => o.Service == "tg" && o.Status == OrderStatus.Cancelled);
         Assert.Equal(1, cooldownsAfterCancel);
@@ -82,19 +83,5 @@ public class CallbackTests : IClassFixture<ApiFactory>
         Assert.Equal(NumberState.Active, released.State);
         Assert.Equal(OrderStatus.Cancelled, Assert.Single(orders).Status);
         Assert.Equal(0, cooldowns);
-    }
-
-    [Fact]
-    public async Task HeroSms_GetNumberAndComplete()
-    {
-        var sim = await _factory.AddSimAsync("+5491100002003");
-
-        Assert.Equal("ok", (await PostAsync("herosms/get-number", new { phone = sim.Phone, service = "tg" })).GetProperty("status").GetString());
-        Assert.Equal("herosms", (await StateAsync(sim.Phone!)).Sim.LockedBy);
-
-        await PostAsync("herosms/complete", new { phone = sim.Phone });
-        var (released, orders, cooldowns) = await StateAsync(sim.Phone!);
-        Assert.Equal((NumberState.Active, OrderStatus.Completed, 1), (released.State, orders[0].Status, cooldowns));
-        Assert.Null(await LockOwnerAsync(sim.Phone!));
     }
 }

@@ -1,7 +1,10 @@
 using System.Net;
+using System.Net.Http.Json;
 using System.Net.Sockets;
+using System.Text.Json;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
+using SimMiddleware.Core.Platforms;
 using SimMiddleware.Platforms.HeroSms;
 
 namespace SimMiddleware.Tests;
@@ -94,6 +97,53 @@ public class HeroSmsTests
         Assert.False(connector.IsConnected);
         Assert.False((await connector.HealthCheckAsync()).IsHealthy);
         Assert.Empty(await connector.RequestPerSimEarningsAsync(new() { [5491122334455] = "+5491122334455" }));
+    }
+
+    [Fact]
+    public async Task Connector_AgainstStandIn_PublishesCatalogSims_AnswersPushedOrder_SendsSms()
+    {
+        var port = ApiFactory.FreePort();
+        // заглушка собирается вместе с тестами (ProjectReference без сборки в выход)
+        var standInDll = Path.Combine(AppContext.BaseDirectory.Replace(Path.Combine("tests", "SimMiddleware.Tests"),
+            Path.Combine("stubs", "herosms")), "HeroSmsStub.dll");
+        using var standIn = ApiFactory.StartStandIn("dotnet", [standInDll, $"--Port={port}",
+            "--Login=user@example.com", "--Password=hero-pass", "--ApiKey=hero-key"], port);
+        try
+        {
+            var connector = new HeroSmsConnector(new FixedMonitor(new HeroSmsConfig
+            {
+                Login = "user@example.com", Password = "hero-pass", ApiKey = "hero-key", BaseUrl = $"http://127.0.0.1:{port}"
+            }), NullLogger<HeroSmsConnector>.Instance);
+            var requests = new List<NumberRequest>();
+            connector.OnNumberRequested += request =>
+            {
+                requests.Add(request);
+                return Task.FromResult(new NumberResponse { Accepted = false, RejectReason = "cooldown tg" });
+            };
+            await connector.ConnectAsync();
+            Assert.True(connector.IsConnected);
+
+            await connector.PublishNumbersAsync([
+                new NumberInfo { Phone = "+5491134567890", Iccid = "8954010123456789012" },
+                new NumberInfo { Phone = "+79001112233", Iccid = "8999000000000000001" }]);
+            using var control = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}/control/") };
+            var state = await control.GetFromJsonAsync<JsonElement>("state");
+            Assert.Equal(["5491134567890"], state.GetProperty("online").EnumerateObject().Select(p => p.Name));
+
+            await control.PostAsync("order?binding=5491134567890&service=tg&activation=777", null);
+            var order = (await ApiFactory.WaitForJsonAsync(control, "state", s => s.GetProperty("orders")
+                .TryGetProperty("777", out var o) && o.GetProperty("reason").ValueKind != JsonValueKind.Null)).GetProperty("orders").GetProperty("777");
+            Assert.Equal(("+5491134567890", "tg", "777"), (requests[0].Phone, requests[0].Service, requests[0].OrderId));
+            Assert.Equal((false, "cooldown tg"), (order.GetProperty("accepted").GetBoolean(), order.GetProperty("reason").GetString()));
+
+            await connector.SendSmsAsync("+5491134567890", "Telegram", "Code 12345", DateTimeOffset.UtcNow);
+            var sms = Assert.Single((await control.GetFromJsonAsync<JsonElement>("state")).GetProperty("sms").EnumerateArray());
+            Assert.Equal(("Telegram", "Code 12345"), (sms.GetProperty("sender").GetString(), sms.GetProperty("text").GetString()));
+        }
+        finally
+        {
+            standIn.Kill();
+        }
     }
 
     private static void WriteEntry(MsgPackWriter w, string prefix, int operatorId, string op, int countryId, string country)

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Reflection;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.DependencyInjection;
@@ -15,7 +14,8 @@ namespace SimMiddleware.Tests;
 /// <summary>Модемы: воркер (SIM-карты, Redis, входящие SMS) и детекция номера — с модемами stubs/modem на парах socat.</summary>
 public class ModemJobsTests : IClassFixture<ModemJobsTests.ModemFactory>
 {
-    /// <summary>Программа с двумя модемами-заглушками: modem1 знает свой номер (CNUM), modem2 — только через USSD.</summary>
+    /// <summary>Программа с модемами-заглушками: modem1 знает свой номер (CNUM), modem2 — только через USSD,
+    /// modem3 не отвечает на USSD (номер — только ответом на SMS-запрос).</summary>
     public class ModemFactory : BackgroundJobsTests.FakePlatformFactory
     {
         private readonly string _dir = Directory.CreateTempSubdirectory("simmiddleware-modems").FullName;
@@ -25,30 +25,25 @@ public class ModemJobsTests : IClassFixture<ModemJobsTests.ModemFactory>
         {
             StartModem("modem1", "722310123456789", "8954010123456789012", "+5491123456789", "Claro AR", "1");
             StartModem("modem2", "744040987654321", "8959504098765432109", "+595981123456", "Tigo PY", "0");
+            StartModem("modem3", "722070111222333", "8954070111222333444", "+5491134567890", "Movistar AR", "0", ussd: "0");
         }
 
         public Dictionary<string, string> Control { get; } = new();
 
         public string PortPath(string name) => Path.Combine(_dir, name);
 
-        private void StartModem(string name, string imsi, string iccid, string number, string op, string known)
+        private void StartModem(string name, string imsi, string iccid, string number, string op, string known, string ussd = "1")
         {
             var link = PortPath(name);
             _processes.Add(Process.Start("socat", $"pty,raw,echo=0,link={link} pty,raw,echo=0,link={link}.dev"));
             for (var i = 0; i < 50 && !File.Exists(link + ".dev"); i++) Thread.Sleep(100);
 
-            var repo = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!File.Exists(Path.Combine(repo.FullName, "stubs/modem/modem.py"))) repo = repo.Parent!;
             var port = FreePort();
-            _processes.Add(Process.Start("python3", [Path.Combine(repo.FullName, "stubs/modem/modem.py"),
+            _processes.Add(StartStandIn("python3", [RepoPath("stubs/modem/modem.py"),
                 "--device", link + ".dev", "--control-port", port.ToString(), "--imei", "35693803564380" + name[^1],
-                "--imsi", imsi, "--iccid", iccid, "--number", number, "--operator", op, "--cnum", known, "--phonebook", known]));
+                "--imsi", imsi, "--iccid", iccid, "--number", number, "--operator", op, "--cnum", known, "--phonebook", known,
+                "--ussd", ussd], port));
             Control[name] = $"http://127.0.0.1:{port}/sms";
-            for (var i = 0; i < 50; i++)
-            {
-                try { using var probe = new TcpClient("127.0.0.1", port); break; }
-                catch (SocketException) { Thread.Sleep(100); }
-            }
         }
 
         protected override void ConfigureWebHost(IWebHostBuilder builder)
@@ -56,6 +51,7 @@ public class ModemJobsTests : IClassFixture<ModemJobsTests.ModemFactory>
             base.ConfigureWebHost(builder);
             builder.UseSetting("Modems:Ports:0", PortPath("modem1"));
             builder.UseSetting("Modems:Ports:1", PortPath("modem2"));
+            builder.UseSetting("Modems:Ports:2", PortPath("modem3"));
         }
 
         protected override void Dispose(bool disposing)
@@ -89,7 +85,7 @@ public class ModemJobsTests : IClassFixture<ModemJobsTests.ModemFactory>
     [Fact]
     public async Task Worker_SavesSimCards_StatusToRedis_IncomingSmsSavedRoutedAndDeleted()
     {
-        var sims = await WaitForAsync(() => _client.GetFromJsonAsync<List<SimCard>>("/api/numbers")!, s => s!.Count == 2);
+        var sims = await WaitForAsync(() => _client.GetFromJsonAsync<List<SimCard>>("/api/numbers")!, s => s!.Count == 3);
         var sim1 = sims!.Single(s => s.ComPort == _factory.PortPath("modem1"));
         Assert.Equal(("356938035643801", "722310123456789", "8954010123456789012", "+5491123456789", "Claro AR", "AR", -73, NumberState.Fresh),
             (sim1.Imei, sim1.Imsi, sim1.Iccid, sim1.Phone, sim1.Operator, sim1.Country, sim1.SignalDbm, sim1.State));
@@ -114,10 +110,33 @@ public class ModemJobsTests : IClassFixture<ModemJobsTests.ModemFactory>
     public async Task Detection_FindsByUssdTheNumberOfAModemWithoutOne()
     {
         var manager = _factory.Services.GetRequiredService<ModemManager>();
-        var modems = await WaitForAsync(() => Task.FromResult(manager.GetModemsWithoutPhone()), m => m.Count == 1);
+        var modem2 = await WaitForAsync(() => Task.FromResult(manager.GetModem(_factory.PortPath("modem2"))), m => m?.Info != null);
         var detection = _factory.Services.GetServices<IHostedService>().OfType<PhoneDetectionService>().Single();
 
         var pipeline = typeof(PhoneDetectionService).GetMethod("RunFullPipelineAsync", BindingFlags.NonPublic | BindingFlags.Instance)!;
-        Assert.Equal("+595981123456", await (Task<string?>)pipeline.Invoke(detection, [Assert.Single(modems)])!);
+        Assert.Equal("+595981123456", await (Task<string?>)pipeline.Invoke(detection, [modem2])!);
+    }
+
+    [Fact]
+    public async Task Detection_UssdUnanswered_OneFailPerRequest_SmsRequestHandsOtherSmsToWorker()
+    {
+        var manager = _factory.Services.GetRequiredService<ModemManager>();
+        var modem = (await WaitForAsync(() => Task.FromResult(manager.GetModem(_factory.PortPath("modem3"))), m => m?.Info != null))!;
+        var (imsi, op) = (modem.Info!.Imsi!, modem.Info.Operator);
+
+        // две попытки основного кода без ответа — один провал USSD-запроса, SMS-запрос ещё не положен
+        Assert.Null(await modem.RequestPhoneViaUssdAsync(imsi, op, 2, 0));
+        Assert.Equal(1, modem.UssdFailCount);
+
+        using var device = new HttpClient();
+        var request = modem.RequestPhoneViaSmsAsync(imsi, op, 30);
+        await device.PostAsync(_factory.Control["modem3"], new FormUrlEncodedContent(
+            new Dictionary<string, string> { ["sender"] = "Banco", ["text"] = "Saldo 100" }));
+        Assert.Equal("+5491134567890", await request);
+
+        var sms = await WaitForAsync(() => _client.GetFromJsonAsync<List<SmsMessage>>("/api/sms?phone=5491134567890")!,
+            list => list!.Any(s => s.Platform != null));
+        Assert.Equal(("Banco", "fake"), (Assert.Single(sms!).Sender, sms![0].Platform));
+        Assert.Equal("{}", await WaitForAsync(() => device.GetStringAsync(_factory.Control["modem3"]), body => body == "{}"));
     }
 }

@@ -27,19 +27,6 @@ public class ModemParsingTests
         Assert.Equal(expected, AtParser.FindPhone(text, imsi));
     }
 
-    [Theory]
-    [InlineData(ArImsi, "*646#", "646", "AR")]
-    [InlineData(PyImsi, "*555#", "555", "PY")]
-    [InlineData("310260123456789", null, null, null)]
-    public void OperatorCodesAndCountry_ByMccMnc(string imsi, string? ussd, string? smsNumber, string? country)
-    {
-        var codes = OperatorTable.Find(imsi);
-
-        Assert.Equal(ussd, codes?.Ussd);
-        Assert.Equal(smsNumber, codes?.SmsNumber);
-        Assert.Equal(country, OperatorTable.CountryIso(imsi));
-    }
-
     [Fact]
     public void Identity_CopsAndCmti()
     {

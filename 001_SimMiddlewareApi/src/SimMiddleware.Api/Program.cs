@@ -66,10 +66,6 @@ app.UseStaticFiles();
 app.MapControllers();
 app.MapHub<DashboardHub>("/hubs/dashboard");
 
-app.Lifetime.ApplicationStarted.Register(() => app.Logger.LogInformation(
-    "Фоновые сервисы запущены: {Services}",
-    string.Join(", ", app.Services.GetServices<IHostedService>().OfType<BackgroundService>().Select(s => s.GetType().Name))));
-
 app.Run();
 
 /// <summary>Точка входа (нужна тестам через WebApplicationFactory).</summary>

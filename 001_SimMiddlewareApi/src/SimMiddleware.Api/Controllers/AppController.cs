@@ -12,10 +12,11 @@ public class AppController : ControllerBase
     private readonly ILogger<AppController> _logger;
     private readonly IHubContext<DashboardHub> _hub;
 
-    private string UpdateUrl => HttpContext.RequestServices.GetRequiredService<IConfiguration>()["Update:Url"] ?? "http://203.0.113.10:8080";
+    private readonly string UpdateUrl;
 
-    public AppController(IHostApplicationLifetime lifetime, ILogger<AppController> logger, IHubContext<DashboardHub> hub)
+    public AppController(IHostApplicationLifetime lifetime, ILogger<AppController> logger, IHubContext<DashboardHub> hub, IConfiguration configuration)
     {
+        UpdateUrl = configuration["Update:Url"] ?? "http://203.0.113.10:8080";
         _lifetime = lifetime;
         _logger = logger;
         _hub = hub;

@@ -42,6 +42,7 @@ public class CallbackController : ControllerBase
             return StatusCode(503, new { error = "OnlineSIM connector unavailable" });
         }
 
+        callback.Number = "+" + callback.Number.TrimStart('+'); // OnlineSIM присылает номер без "+", в БД и локах он +E.164
         var result = await connector.HandleGetNumberCallbackAsync(callback);
 
         if (result.Accepted)
@@ -57,14 +58,14 @@ public class CallbackController : ControllerBase
     [HttpPost("onlinesim/complete")]
     public async Task<ActionResult> OnlineSimComplete([FromBody] OrderCompleteCallback callback)
     {
-        await CompleteOrderAsync("onlinesim", callback.Number, OrderStatus.Completed);
+        await CompleteOrderAsync("onlinesim", "+" + callback.Number.TrimStart('+'), OrderStatus.Completed);
         return Ok(new { status = "ok" });
     }
 
     [HttpPost("onlinesim/cancel")]
     public async Task<ActionResult> OnlineSimCancel([FromBody] OrderCompleteCallback callback)
     {
-        await CompleteOrderAsync("onlinesim", callback.Number, OrderStatus.Cancelled);
+        await CompleteOrderAsync("onlinesim", "+" + callback.Number.TrimStart('+'), OrderStatus.Cancelled);
         return Ok(new { status = "ok" });
     }
 

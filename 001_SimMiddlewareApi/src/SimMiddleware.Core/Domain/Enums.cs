@@ -13,8 +13,7 @@ public enum NumberState
     Active,
     Busy,
     Failed,
-    Banned,
-    Blocked
+    Banned
 }
 
 /// <summary>Статус входящего SMS.</summary>

@@ -40,7 +40,7 @@ public sealed class Modem : IAsyncDisposable
 
     public string ComPort { get; }
     public ModemInfo? Info { get; private set; }
-    /// <summary>Сколько попыток USSD не дали номера.</summary>
+    /// <summary>Сколько USSD-запросов (вызовов RequestPhoneVia…UssdAsync) не дали номера.</summary>
     public int UssdFailCount { get; private set; }
 
     /// <summary>Новое SMS в памяти SIM (+CMTI).</summary>
@@ -118,7 +118,8 @@ public sealed class Modem : IAsyncDisposable
 
     /// <summary>
     /// Номер через SMS-запрос на короткий номер оператора. Пока ждём ответ, +CMTI этого модема
-    /// читает сам запрос (воркер их не получает), ответ удаляется из памяти SIM.
+    /// читает сам запрос: ответ оператора удаляется из памяти SIM, прочие SMS после ответа передаются воркеру
+    /// (SmsIndicated), когда номер модема уже известен.
     /// </summary>
     public async Task<string?> RequestPhoneViaSmsAsync(string imsi, string op, int timeoutSeconds)
     {
@@ -130,6 +131,7 @@ public sealed class Modem : IAsyncDisposable
 
         var deadline = DateTime.UtcNow.AddSeconds(timeoutSeconds);
         var indications = Listen("+CMTI:");
+        var others = new List<int>();
         try
         {
             var (pdu, length) = PduCodec.EncodeSmsSubmit(codes.SmsNumber, codes.SmsText);
@@ -144,16 +146,24 @@ public sealed class Modem : IAsyncDisposable
                 if (AtParser.ParseCmtiIndex(line) is not { } index) continue;
                 var sms = (await ReadSmsAsync(index))?.Split('\n')
                     .Select(l => PduCodec.DecodeSmsDeliver(l)).FirstOrDefault(s => s != null);
-                if (sms?.Sender.TrimStart('+') != codes.SmsNumber) continue;
+                if (sms?.Sender.TrimStart('+') != codes.SmsNumber)
+                {
+                    others.Add(index);
+                    continue;
+                }
 
                 await DeleteSmsAsync(index);
-                return AtParser.FindPhone(sms.Text, imsi);
+                var phone = AtParser.FindPhone(sms.Text, imsi);
+                if (Info != null) Info.Phone ??= phone;
+                return phone;
             }
             return null;
         }
         finally
         {
             StopListening();
+            foreach (var index in others)
+                _ = Task.Run(() => SmsIndicated?.Invoke(new SmsIndication(index)));
         }
     }
 
@@ -179,11 +189,11 @@ public sealed class Modem : IAsyncDisposable
                 StopListening();
             }
 
-            UssdFailCount++;
             _logger.LogDebug("[{Port}] USSD {Code} ({Operator}): попытка {Attempt}/{Attempts} без номера",
                 ComPort, code, op, attempt, attempts);
             if (attempt < attempts) await Task.Delay(delayMs);
         }
+        UssdFailCount++;
         return null;
     }
 
