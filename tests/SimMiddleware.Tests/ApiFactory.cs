@@ -1,11 +1,9 @@
 using System.Diagnostics;
 using System.Net;
-using System.Net.Http.Json;
 using System.Net.Sockets;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
-using System.Text.Json;
 using SimMiddleware.Core.Domain;
 using SimMiddleware.Infrastructure.Persistence;
 
@@ -66,16 +64,16 @@ public class ApiFactory : WebApplicationFactory<Program>
         return process;
     }
 
-    /// <summary>GET url (состояние заглушки), пока done не выполнится или не пройдут 5 с.</summary>
-    public static async Task<JsonElement> WaitForJsonAsync(HttpClient client, string url, Func<JsonElement, bool> done)
+    /// <summary>Читать, пока done не выполнится или не пройдут 10 с.</summary>
+    public static async Task<T> WaitForAsync<T>(Func<Task<T>> read, Func<T, bool> done)
     {
-        var state = await client.GetFromJsonAsync<JsonElement>(url);
-        for (var i = 0; i < 50 && !done(state); i++)
+        var value = await read();
+        for (var i = 0; i < 100 && !done(value); i++)
         {
             await Task.Delay(100);
-            state = await client.GetFromJsonAsync<JsonElement>(url);
+            value = await read();
         }
-        return state;
+        return value;
     }
 
     protected override void Dispose(bool disposing)

@@ -131,7 +131,7 @@ public class HeroSmsTests
             Assert.Equal(["5491134567890"], state.GetProperty("online").EnumerateObject().Select(p => p.Name));
 
             await control.PostAsync("order?binding=5491134567890&service=tg&activation=777", null);
-            var order = (await ApiFactory.WaitForJsonAsync(control, "state", s => s.GetProperty("orders")
+            var order = (await ApiFactory.WaitForAsync(() => control.GetFromJsonAsync<JsonElement>("state"), s => s.GetProperty("orders")
                 .TryGetProperty("777", out var o) && o.GetProperty("reason").ValueKind != JsonValueKind.Null)).GetProperty("orders").GetProperty("777");
             Assert.Equal(("+5491134567890", "tg", "777"), (requests[0].Phone, requests[0].Service, requests[0].OrderId));
             Assert.Equal((false, "cooldown tg"), (order.GetProperty("accepted").GetBoolean(), order.GetProperty("reason").GetString()));

@@ -8,6 +8,7 @@ using SimMiddleware.Api.Services;
 using SimMiddleware.Core.Domain;
 using SimMiddleware.Core.Modems;
 using StackExchange.Redis;
+using static SimMiddleware.Tests.ApiFactory;
 
 namespace SimMiddleware.Tests;
 
@@ -69,17 +70,6 @@ public class ModemJobsTests : IClassFixture<ModemJobsTests.ModemFactory>
     {
         _factory = factory;
         _client = factory.CreateClient();
-    }
-
-    private async Task<T> WaitForAsync<T>(Func<Task<T>> read, Func<T, bool> done)
-    {
-        var value = await read();
-        for (var i = 0; i < 100 && !done(value); i++)
-        {
-            await Task.Delay(100);
-            value = await read();
-        }
-        return value;
     }
 
     [Fact]

@@ -45,7 +45,8 @@ public class OnlineSimTests
         using var standIn = ApiFactory.StartStandIn("node", [ApiFactory.RepoPath("stubs/onlinesim/server.js"),
             "--port", port.ToString(), "--token", "key"], port);
         using var control = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}/control/") };
-        Task<JsonElement> WaitStateAsync(Func<JsonElement, bool> done) => ApiFactory.WaitForJsonAsync(control, "state", done);
+        Task<JsonElement> WaitStateAsync(Func<JsonElement, bool> done) =>
+            ApiFactory.WaitForAsync(() => control.GetFromJsonAsync<JsonElement>("state"), done);
         try
         {
             var connector = Connector("key", new HttpClientHandler(), $"http://127.0.0.1:{port}");
@@ -68,7 +69,7 @@ public class OnlineSimTests
             // без ответа сервера (ack add_message_<номер><отправитель>) SendSmsAsync ждал бы 20 с
             await connector.SendSmsAsync("+5491134567890", "WhatsApp", "Код 123-456", DateTimeOffset.UtcNow)
                 .WaitAsync(TimeSpan.FromSeconds(10));
-            var message = Assert.Single((await WaitStateAsync(_ => true)).GetProperty("messages").EnumerateArray());
+            var message = Assert.Single((await control.GetFromJsonAsync<JsonElement>("state")).GetProperty("messages").EnumerateArray());
             Assert.Equal(("WhatsApp", "Код 123-456"), (message.GetProperty("sender").GetString(), message.GetProperty("message").GetString()));
 
             await connector.DisconnectAsync();
