@@ -75,10 +75,10 @@ public class AppJobsTests : IClassFixture<AppJobsTests.UpdateServerFactory>
 
         try
         {
-            var save = await _client.PostAsJsonAsync("/api/platforms/herosms/config", new Dictionary<string, string> { ["Login"] = "me", ["Password"] = "secret" });
+            var save = await _client.PostAsJsonAsync("/api/platforms/herosms/config", new Dictionary<string, string> { ["Login"] = "me", ["Password"] = "secret", ["ApiKey"] = "hero-key" });
             Assert.Contains("Click Connect", await save.Content.ReadAsStringAsync());
             var config = (await _client.GetFromJsonAsync<PlatformConfigDto>("/api/platforms/herosms/config"))!;
-            Assert.Equal(("me", "***"), (config.Settings["Login"], config.Settings["Password"]));
+            Assert.Equal(("me", "***", "***"), (config.Settings["Login"], config.Settings["Password"], config.Settings["ApiKey"]));
             Assert.Contains("\"secret\"", File.ReadAllText("appsettings.local.json"));
         }
         finally

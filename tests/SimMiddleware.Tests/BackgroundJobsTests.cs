@@ -105,6 +105,9 @@ public class BackgroundJobsTests : IClassFixture<BackgroundJobsTests.FakePlatfor
         var locked = await _factory.AddSimAsync("+5491100003010", NumberState.Locked);
         await UpdateAsync(locked.Id, s => { s.LockedBy = "herosms"; s.LockedAt = DateTimeOffset.UtcNow.AddMinutes(-1); });
         var ready = await _factory.AddSimAsync("+5491100003011");
+        // заказ залочил номер в памяти, а в БД он ещё Ready: не публикуется и не помечается Published
+        await _factory.Services.GetRequiredService<INumberLockService>().TryLockAsync("+5491100003012", "onlinesim", TimeSpan.FromMinutes(5));
+        var ordering = await _factory.AddSimAsync("+5491100003012");
 
         // Публикатор стартует через 30 секунд после запуска программы
         for (var i = 0; i < 60 && !_factory.Platform.Published.Contains(ready.Phone!); i++)
@@ -114,6 +117,7 @@ public class BackgroundJobsTests : IClassFixture<BackgroundJobsTests.FakePlatfor
         Assert.DoesNotContain(locked.Phone!, _factory.Platform.Published);
         Assert.Equal("herosms", await _factory.Services.GetRequiredService<INumberLockService>().GetLockOwnerAsync(locked.Phone!));
         Assert.Equal(NumberState.Published, (await SimAsync(ready.Id)).State);
+        Assert.Equal(NumberState.Ready, (await SimAsync(ordering.Id)).State);
 
         Assert.True((await _factory.Platform.RequestAsync(ready.Phone!, "wa")).Accepted);
         Assert.False((await _factory.Platform.RequestAsync(locked.Phone!, "wa")).Accepted);

@@ -24,11 +24,17 @@ public class SimAggregatorTests
     };
 
     [Fact]
-    public async Task LocalPublish_SendsOnlyValidNumbers()
+    public async Task LocalPublish_SendsOnlyValidNumbers_SmsToCloudKeepsTheirCountry()
     {
         using var local = new Server();
-        await Connector(baseUrl: local.Url, cloudUrl: "http://127.0.0.1:1").PublishNumbersAsync(Numbers);
-        Assert.Equal("/api/v1/modems/numbers/push {\"numbers\":[\"595981000001 8959501\"]}", Assert.Single(local.Requests));
+        using var cloud = new Server();
+        var sa = Connector(baseUrl: local.Url, cloudUrl: cloud.Url);
+        await sa.ConnectAsync();
+        await sa.PublishNumbersAsync(Numbers);
+        Assert.Equal("/api/v1/modems/numbers/push {\"numbers\":[\"595981000001 8959501\"]}", local.Requests.Last());
+
+        await sa.SendSmsAsync("+595981000001", "WA", "code", DateTimeOffset.UtcNow);
+        Assert.Contains("\"country\":\"py\"", cloud.Requests.Last());
     }
 
     [Fact]

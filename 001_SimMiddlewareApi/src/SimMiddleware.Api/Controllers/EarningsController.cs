@@ -133,17 +133,18 @@ public class EarningsController : ControllerBase
                     bindingIdMap.TryAdd(numId, p);
             }
 
-            // Удаляем дубликаты «каждый день = кумулятивный»
-            var allHeroEarnings = await db.Earnings
-                .Where(e => e.Platform == "herosms" && e.Service == "cumulative" && e.Amount > 0)
-                .ToListAsync(ct);
-            if (allHeroEarnings.Count > 0)
-                db.Earnings.RemoveRange(allHeroEarnings);
-            await db.SaveChangesAsync(ct); // иначе upsert ниже найдёт удалённую запись и она пропадёт
-
             if (bindingIdMap.Count > 0)
             {
                 var perSimEarnings = await heroSmsRaw.RequestPerSimEarningsAsync(bindingIdMap, ct);
+
+                // Удаляем дубликаты «каждый день = кумулятивный» — только когда пришли свежие суммы
+                var allHeroEarnings = await db.Earnings
+                    .Where(e => e.Platform == "herosms" && e.Service == "cumulative" && e.Amount > 0)
+                    .ToListAsync(ct);
+                if (allHeroEarnings.Count > 0 && perSimEarnings.Count > 0)
+                    db.Earnings.RemoveRange(allHeroEarnings);
+                await db.SaveChangesAsync(ct); // иначе upsert ниже найдёт удалённую запись и она пропадёт
+
                 // Upsert: обновляем кумулятивный earnings (уже удалены старые дубли)
                 await UpsertEarningsAsync(db, perSimEarnings, "herosms", ct);
                 totalUpdated += perSimEarnings.Count;

@@ -140,13 +140,14 @@ public class PlatformsController : ControllerBase
         if (section == null)
             return NotFound();
 
+        var fields = GetPlatformFields(name);
         return Ok(new PlatformConfigDto
         {
             Name = name,
-            Fields = GetPlatformFields(name),
+            Fields = fields,
             Settings = section.GetChildren().ToDictionary(
                 c => c.Key,
-                c => c.Key.Contains("Password", StringComparison.OrdinalIgnoreCase) ? (string.IsNullOrEmpty(c.Value) ? "" : "***") : (c.Value ?? "")
+                c => fields.Any(f => f.Type == "password" && f.Key.Equals(c.Key, StringComparison.OrdinalIgnoreCase)) ? (string.IsNullOrEmpty(c.Value) ? "" : "***") : (c.Value ?? "")
             )
         });
     }

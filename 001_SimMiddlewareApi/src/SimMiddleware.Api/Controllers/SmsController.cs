@@ -56,7 +56,7 @@ public class SmsController : ControllerBase
     [HttpGet("stats")]
     public async Task<ActionResult<SmsStatsDto>> GetStats()
     {
-        var today = DateTimeOffset.UtcNow.Date;
+        var today = new DateTimeOffset(DateTime.UtcNow.Date, TimeSpan.Zero);
         var totalToday = await _db.SmsMessages.CountAsync(s => s.ReceivedAt >= today);
         var totalAll = await _db.SmsMessages.CountAsync();
 

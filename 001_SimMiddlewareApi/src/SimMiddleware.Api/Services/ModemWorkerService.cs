@@ -357,7 +357,7 @@ public class ModemWorkerService : BackgroundService
     public override async Task StopAsync(CancellationToken ct)
     {
         _logger.LogInformation("Остановка ModemWorkerService...");
-        await _modemManager.DisposeAsync();
         await base.StopAsync(ct);
+        await _modemManager.DisposeAsync();
     }
 }

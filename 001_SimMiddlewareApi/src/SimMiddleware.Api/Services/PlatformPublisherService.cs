@@ -187,6 +187,7 @@ public class PlatformPublisherService : BackgroundService
             RentAvailable = false // аренда отключена, только ownership
         }).ToList();
 
+        var published = false;
         foreach (var platform in _platforms.Where(p => p.IsConnected))
         {
             var cb = _circuitBreakers[platform.PlatformName];
@@ -202,6 +203,7 @@ public class PlatformPublisherService : BackgroundService
             {
                 await platform.PublishNumbersAsync(numbers, ct);
                 cb.RecordSuccess();
+                published = true;
                 _logger.LogDebug("Опубликовано {Count} номеров на {Platform}", numbers.Count, platform.PlatformName);
             }
             catch (Exception ex)
@@ -212,13 +214,16 @@ public class PlatformPublisherService : BackgroundService
             }
         }
 
-        // Обновляем состояния: Ready → Published
-        foreach (var sim in readySims.Where(s => s.State == NumberState.Ready))
-        {
-            sim.State = NumberState.Published;
-            sim.UpdatedAt = DateTimeOffset.UtcNow;
-        }
-        await db.SaveChangesAsync(ct);
+        if (!published)
+            return;
+
+        // Обновляем состояния: Ready → Published — только опубликованные и в БД всё ещё Ready (заказ мог залочить SIM)
+        var readyIds = availableSims.Where(s => s.State == NumberState.Ready).Select(s => s.Id).ToList();
+        await db.SimCards
+            .Where(s => readyIds.Contains(s.Id) && s.State == NumberState.Ready)
+            .ExecuteUpdateAsync(u => u
+                .SetProperty(s => s.State, NumberState.Published)
+                .SetProperty(s => s.UpdatedAt, DateTimeOffset.UtcNow), ct);
     }
 
     /// <summary>
@@ -487,6 +492,7 @@ public class PlatformPublisherService : BackgroundService
 
     public override async Task StopAsync(CancellationToken ct)
     {
+        await base.StopAsync(ct);
         foreach (var platform in _platforms)
         {
             try
@@ -499,6 +505,5 @@ public class PlatformPublisherService : BackgroundService
                 _logger.LogWarning(ex, "Ошибка при отключении {Platform}", platform.PlatformName);
             }
         }
-        await base.StopAsync(ct);
     }
 }

@@ -13,7 +13,7 @@ public class OnlineSimConfig
     public string BaseUrl { get; set; } = "https://simsale.net";
 
     /// <summary>Socket.io server URL (без /numbers, только хост:порт)</summary>
-    public string SocketUrl { get; set; } = "http://simsale.net:2053";
+    public string SocketUrl { get; set; } = "https://simsale.net:2053";
 
     /// <summary>Интервал периодической переопубликации всех номеров (секунды)</summary>
     public int PublishIntervalSeconds { get; set; } = 300;

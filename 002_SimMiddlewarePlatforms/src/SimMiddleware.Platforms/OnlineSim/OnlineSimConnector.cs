@@ -288,10 +288,10 @@ public class OnlineSimConnector : IPlatformConnector, IAsyncDisposable
             message
         };
 
-        // Регистрируем ACK-слушатель ДО отправки
+        // Регистрируем ACK-слушатель ДО отправки (снимается после ACK)
         var ackEvent = $"add_message_{number}{sender}";
         var tcs = new TaskCompletionSource<string>();
-        _socket.On(ackEvent, ctx =>
+        _socket.Once(ackEvent, ctx =>
         {
             try
             {

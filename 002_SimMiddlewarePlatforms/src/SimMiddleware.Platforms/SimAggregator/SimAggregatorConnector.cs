@@ -135,6 +135,8 @@ public class SimAggregatorConnector : IPlatformConnector
                 if (resp.IsSuccessStatusCode)
                 {
                     _logger.LogInformation("[SimAggregator] Опубликовано {Count} номеров (локально)", lines.Count);
+                    foreach (var n in validNumbers)
+                        _phoneCountryCache[n.Phone] = (n.Country ?? "ar").ToLowerInvariant();
                     // Локальный сервер сам подключается к cloud WebSocket и получает SMS
                     return; // Не нужно дублировать через облако если локально работает
                 }
