@@ -218,7 +218,7 @@ public class PlatformPublisherService : BackgroundService
             return;
 
         // Обновляем состояния: Ready → Published — только опубликованные и в БД всё ещё Ready (заказ мог залочить SIM)
-        var readyIds = availableSims.Where(s => s.State == NumberState.Ready).Select(s => s.Id).ToList();
+        var readyIds = availableSims.Select(s => s.Id).ToList();
         await db.SimCards
             .Where(s => readyIds.Contains(s.Id) && s.State == NumberState.Ready)
             .ExecuteUpdateAsync(u => u
