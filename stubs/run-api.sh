@@ -11,5 +11,5 @@ export Platforms__SimAggregator__JwtToken=sa-jwt Platforms__SimAggregator__Devic
 export Platforms__HeroSms__ApiKey=hero-key Platforms__HeroSms__Login=user@example.com Platforms__HeroSms__Password=hero-pass \
        Platforms__HeroSms__BaseUrl=http://127.0.0.1:8095
 export Update__Url=http://127.0.0.1:8099
-cd "$ROOT/001_SimMiddlewareApi/src/SimMiddleware.Api"
+cd "$ROOT/src/SimMiddleware.Api"
 exec dotnet run --urls http://127.0.0.1:5080 -- "$@"
