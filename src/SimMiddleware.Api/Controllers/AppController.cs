@@ -12,11 +12,11 @@ public class AppController : ControllerBase
     private readonly ILogger<AppController> _logger;
     private readonly IHubContext<DashboardHub> _hub;
 
-    private readonly string UpdateUrl;
+    private readonly string _updateUrl;
 
     public AppController(IHostApplicationLifetime lifetime, ILogger<AppController> logger, IHubContext<DashboardHub> hub, IConfiguration configuration)
     {
-        UpdateUrl = configuration["Update:Url"] ?? "http://203.0.113.10:8080";
+        _updateUrl = configuration["Update:Url"] ?? "http://203.0.113.10:8080";
         _lifetime = lifetime;
         _logger = logger;
         _hub = hub;
@@ -35,7 +35,7 @@ public class AppController : ControllerBase
         try
         {
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
-            remoteVersionStr = (await http.GetStringAsync($"{UpdateUrl}/version.txt")).Trim();
+            remoteVersionStr = (await http.GetStringAsync($"{_updateUrl}/version.txt")).Trim();
             if (Version.TryParse(remoteVersionStr, out var remoteVer) && remoteVer > currentVersion)
                 updateAvailable = true;
         }
@@ -63,7 +63,7 @@ public class AppController : ControllerBase
         try
         {
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
-            remoteVersionStr = (await http.GetStringAsync($"{UpdateUrl}/version.txt")).Trim();
+            remoteVersionStr = (await http.GetStringAsync($"{_updateUrl}/version.txt")).Trim();
             if (!Version.TryParse(remoteVersionStr, out var remoteVer) || remoteVer <= currentVersion)
                 return Ok(new { success = false, error = "Нет доступных обновлений" });
         }
@@ -92,7 +92,7 @@ public class AppController : ControllerBase
                 await _hub.SendUpdateProgress("exe", 0, $"Скачиваю v{remoteVersionStr}...");
                 _logger.LogInformation("Скачиваю обновление v{Version}...", remoteVersionStr);
 
-                await DownloadWithProgress(http, $"{UpdateUrl}/SimMiddleware.Api.exe", tempExe, "exe");
+                await DownloadWithProgress(http, $"{_updateUrl}/SimMiddleware.Api.exe", tempExe, "exe");
 
                 var fileSize = new FileInfo(tempExe).Length;
                 if (fileSize < 10_000_000)
@@ -106,7 +106,7 @@ public class AppController : ControllerBase
                 // Иконка
                 try
                 {
-                    using var iconResp = await http.GetAsync($"{UpdateUrl}/icon.ico");
+                    using var iconResp = await http.GetAsync($"{_updateUrl}/icon.ico");
                     if (iconResp.IsSuccessStatusCode)
                     {
                         using var ifs = System.IO.File.Create(tempIcon);
@@ -119,7 +119,7 @@ public class AppController : ControllerBase
                 await _hub.SendUpdateProgress("wwwroot", 0, "Скачиваю фронтенд...");
                 try
                 {
-                    await DownloadWithProgress(http, $"{UpdateUrl}/wwwroot.zip", tempWwwroot, "wwwroot");
+                    await DownloadWithProgress(http, $"{_updateUrl}/wwwroot.zip", tempWwwroot, "wwwroot");
                     _logger.LogInformation("Скачана wwwroot.zip ({Size:F0} KB)", new FileInfo(tempWwwroot).Length / 1024.0);
                 }
                 catch (Exception ex)
@@ -212,7 +212,7 @@ public class AppController : ControllerBase
         using var response = await client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
         response.EnsureSuccessStatusCode();
 
-        var totalBytes = (long)(response.Content.Headers.ContentLength ?? 0);
+        var totalBytes = response.Content.Headers.ContentLength ?? 0;
         var buffer = new byte[81920]; // 80KB buffer
         long downloaded = 0;
         int lastReportedPercent = -1;

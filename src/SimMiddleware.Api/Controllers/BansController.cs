@@ -54,7 +54,7 @@ public class BansController : ControllerBase
         var sim = await _db.SimCards.FindAsync(request.SimCardId);
         if (sim == null) return NotFound(new { error = "SimCard not found" });
 
-        var banEntity = new Ban
+        var ban = new Ban
         {
             SimCardId = request.SimCardId,
             Platform = request.Platform,
@@ -64,7 +64,6 @@ public class BansController : ControllerBase
                 ? DateTimeOffset.UtcNow.AddHours(request.DurationHours.Value)
                 : null
         };
-        var ban = banEntity;
 
         _db.Bans.Add(ban);
 

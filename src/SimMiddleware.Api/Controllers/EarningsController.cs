@@ -120,22 +120,22 @@ public class EarningsController : ControllerBase
         var messages = new List<string>();
 
         // --- HeroSMS ---
-        var heroSmsRaw = _platforms.OfType<HeroSmsConnector>().FirstOrDefault();
-        if (heroSmsRaw is not null && heroSmsRaw.IsConnected)
+        var heroSms = _platforms.OfType<HeroSmsConnector>().FirstOrDefault();
+        if (heroSms is not null && heroSms.IsConnected)
         {
             // Маппинг: числовой ID (ulong) → оригинальный phone_number (с "+")
-            var currentPhonesRaw = await db.SimCards.Where(s => s.Phone != null).Select(s => s.Phone!).ToListAsync(ct);
+            var currentPhones = await db.SimCards.Where(s => s.Phone != null).Select(s => s.Phone!).ToListAsync(ct);
             var bindingIdMap = new Dictionary<ulong, string>();
-            foreach (var p in currentPhonesRaw)
+            foreach (var p in currentPhones)
             {
                 var digits = p.TrimStart('+');
-                if (ulong.TryParse(digits, out var numId))
-                    bindingIdMap.TryAdd(numId, p);
+                if (ulong.TryParse(digits, out var bindingId))
+                    bindingIdMap.TryAdd(bindingId, p);
             }
 
             if (bindingIdMap.Count > 0)
             {
-                var perSimEarnings = await heroSmsRaw.RequestPerSimEarningsAsync(bindingIdMap, ct);
+                var perSimEarnings = await heroSms.RequestPerSimEarningsAsync(bindingIdMap, ct);
 
                 // Удаляем дубликаты «каждый день = кумулятивный» — только когда пришли свежие суммы
                 var allHeroEarnings = await db.Earnings
@@ -158,10 +158,10 @@ public class EarningsController : ControllerBase
         }
 
         // --- SimAggregator ---
-        var saRaw = _platforms.OfType<SimAggregatorConnector>().FirstOrDefault();
-            if (saRaw is not null && saRaw.IsConnected)
+        var sa = _platforms.OfType<SimAggregatorConnector>().FirstOrDefault();
+            if (sa is not null && sa.IsConnected)
             {
-                var cloudEarnings = await saRaw.GetCloudEarningsAsync(ct);
+                var cloudEarnings = await sa.GetCloudEarningsAsync(ct);
                 if (cloudEarnings is not null && cloudEarnings.Count > 0)
                 {
                     await UpsertEarningsAsync(db, cloudEarnings, "simaggregator", ct);
@@ -180,10 +180,10 @@ public class EarningsController : ControllerBase
         }
 
         // --- OnlineSIM ---
-        var onlineSimRaw = _platforms.OfType<OnlineSimConnector>().FirstOrDefault();
-        if (onlineSimRaw is not null && onlineSimRaw.IsConnected)
+        var onlineSim = _platforms.OfType<OnlineSimConnector>().FirstOrDefault();
+        if (onlineSim is not null && onlineSim.IsConnected)
         {
-            var totalIncome = await onlineSimRaw.GetTotalIncomeUsdAsync(ct);
+            var totalIncome = await onlineSim.GetTotalIncomeUsdAsync(ct);
             if (totalIncome > 0)
             {
                 var existing = await db.Earnings.FirstOrDefaultAsync(e => e.Platform == "onlinesim" && e.Service == "cumulative" && e.Phone == "__account__", ct);

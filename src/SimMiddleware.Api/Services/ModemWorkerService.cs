@@ -86,7 +86,7 @@ public class ModemWorkerService : BackgroundService
         // 4. После маршрутизации — запись платформы в SmsMessages
         _smsRouter.OnSmsRouted += (phone, sender, message, platforms) =>
         {
-            UpdateSmsPlatformAsync(phone!, platforms ?? "unknown");
+            UpdateSmsPlatformAsync(phone, platforms);
         };
 
         // 3. Параллельная инициализация модемов
@@ -205,7 +205,7 @@ public class ModemWorkerService : BackgroundService
             // Сохраняем SMS в БД
             await SaveSmsAsync(phone, sms, comPort);
 
-            // Маршрутизация → платформы (наю/telega)
+            // Маршрутизация → платформы (OnlineSIM/SimAggregator/HeroSMS)
             await _smsRouter.RouteIncomingSmsAsync(phone, sms.Sender, sms.Text, sms.Timestamp);
 
             // Уведомление дашборда

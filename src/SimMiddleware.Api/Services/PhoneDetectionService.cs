@@ -157,7 +157,7 @@ public class PhoneDetectionService : BackgroundService
     }
 
     /// <summary>Обновить номер в таблице SimCards.</summary>
-    private async Task UpdateSimCardPhoneAsync(SimMiddleware.Core.Modems.ModemInfo info)
+    private async Task UpdateSimCardPhoneAsync(ModemInfo info)
     {
         using var scope = _scopeFactory.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();

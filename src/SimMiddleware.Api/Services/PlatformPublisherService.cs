@@ -61,7 +61,7 @@ public class PlatformPublisherService : BackgroundService
 
     protected override async Task ExecuteAsync(CancellationToken ct)
     {
-        // Ждём пока DeviceScanner закончит первый скан
+        // Ждём пока ComPortScanner закончит первый скан
         await Task.Delay(TimeSpan.FromSeconds(30), ct);
 
         // Гидратация in-memory локов из БД (after restart)
@@ -433,7 +433,7 @@ public class PlatformPublisherService : BackgroundService
 
     /// <summary>
     /// Гидратация in-memory локов из БД после перезапуска сервера.
-    /// In-memory SimLock теряется при рестарте, DB хранит lock_owner/locked_at.
+    /// In-memory InMemoryNumberLockService теряется при рестарте, DB хранит LockedBy/LockedAt.
     /// </summary>
     private async Task HydrateLocksFromDbAsync(CancellationToken ct)
     {
@@ -450,7 +450,7 @@ public class PlatformPublisherService : BackgroundService
             foreach (var sim in lockedSims)
             {
                 var elapsed = DateTimeOffset.UtcNow - sim.LockedAt!.Value;
-                var remaining = TimeSpan.FromMinutes(20) - elapsed;
+                var remaining = NumberAllocator.LockTtl - elapsed;
                 if (remaining <= TimeSpan.Zero)
                     continue; // уже истёк
 
@@ -467,7 +467,7 @@ public class PlatformPublisherService : BackgroundService
         }
     }
 
-    /// <summary>Сохраняет лок SIM-карты в БД (lock_owner, locked_at, state=Locked).</summary>
+    /// <summary>Сохраняет лок SIM-карты в БД (LockedBy, LockedAt, State=Locked).</summary>
     private async Task LockSimInDbAsync(string phone, string platform)
     {
         try

@@ -34,7 +34,7 @@ public class SmsOutboxService : BackgroundService
 
     protected override async Task ExecuteAsync(CancellationToken ct)
     {
-        // Ждём стартовой инициализации (сид PlatformProfiles, создание таблиц и т.п.)
+        // Ждём стартовой инициализации (создание таблиц и т.п.)
         await Task.Delay(TimeSpan.FromSeconds(30), ct);
 
         while (!ct.IsCancellationRequested)

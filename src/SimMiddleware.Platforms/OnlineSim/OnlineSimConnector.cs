@@ -295,8 +295,7 @@ public class OnlineSimConnector : IPlatformConnector, IAsyncDisposable
         {
             try
             {
-                var response = ctx.ToString();
-                tcs.TrySetResult(response);
+                tcs.TrySetResult(ctx.ToString());
             }
             catch
             {
@@ -419,9 +418,8 @@ public class OnlineSimConnector : IPlatformConnector, IAsyncDisposable
             List<NumberInfo> snapshot;
             lock (_publishedNumbers)
             {
-                var src = _publishedNumbers;
-                snapshot = new List<NumberInfo>(src.Count);
-                snapshot.AddRange(src);
+                snapshot = new List<NumberInfo>(_publishedNumbers.Count);
+                snapshot.AddRange(_publishedNumbers);
             }
 
             if (snapshot.Count > 0)

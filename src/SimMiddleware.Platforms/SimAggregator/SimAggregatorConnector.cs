@@ -24,7 +24,7 @@ public class SimAggregatorConnector : IPlatformConnector
 
     public event Func<NumberRequest, Task<NumberResponse>?>? OnNumberRequested;
 
-    // Кэш страны по номеру (phone → ISO code), заполняется при PushNumber
+    // Кэш страны по номеру (phone → ISO code), заполняется при PublishNumbersAsync
     private readonly Dictionary<string, string> _phoneCountryCache = new();
 
     public SimAggregatorConnector(
