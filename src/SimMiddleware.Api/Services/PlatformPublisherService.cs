@@ -433,7 +433,7 @@ public class PlatformPublisherService : BackgroundService
 
     /// <summary>
     /// Гидратация in-memory локов из БД после перезапуска сервера.
-    /// In-memory InMemoryNumberLockService теряется при рестарте, DB хранит LockedBy/LockedAt.
+    /// InMemoryNumberLockService теряется при рестарте, DB хранит LockedBy/LockedAt.
     /// </summary>
     private async Task HydrateLocksFromDbAsync(CancellationToken ct)
     {
